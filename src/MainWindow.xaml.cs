@@ -38,7 +38,7 @@ public partial class MainWindow : Window
 
     private readonly DispatcherTimer _statusTimer;
     private CancellationTokenSource? _statusCts;
-    private readonly LauncherSettings _settings;
+    private LauncherSettings _settings;
 
     public MainWindow()
     {
@@ -196,6 +196,8 @@ public partial class MainWindow : Window
         // until it closes.
         var dlg = new SettingsDialog { Owner = this };
         dlg.ShowDialog();
+        // Re-read what the dialog saved, so "minimize when connecting" applies without a restart.
+        _settings = SettingsDialog.LoadOrDefault();
     }
     private void SupportButton_Click(object sender, RoutedEventArgs e) => OpenExternal(SupportUrl);
     private void RulesButton_Click(object sender, RoutedEventArgs e) => OpenExternal(RulesUrl);
