@@ -126,7 +126,7 @@ public partial class SettingsDialog : Window
             {
                 // ProcessPath can be null, so the main module's file name is the fallback.
                 var exePath = Environment.ProcessPath
-                              ?? System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+                              ?? Process.GetCurrentProcess().MainModule?.FileName;
                 if (!string.IsNullOrEmpty(exePath))
                 {
                     // Quoting keeps a path containing spaces as a single executable path.
